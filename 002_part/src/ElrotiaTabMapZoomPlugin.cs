@@ -283,7 +283,7 @@ public sealed class ElrotiaTabMapZoomPlugin : BaseUnityPlugin
         }
         // Unpatching keeps the postfix from calling a destroyed instance. The map is then returned
         // to its recorded original state.
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         if (tabMapZoomTarget != null)
         {
             RestoreTabMapZoomTarget();
@@ -1091,7 +1091,7 @@ public sealed class ElrotiaTabMapZoomPlugin : BaseUnityPlugin
 
     /// <summary>
     /// Finds Map.ActiveSet by name through AccessTools. The harmony id here is what OnDestroy's
-    /// UnpatchSelf removes.
+    /// UnpatchAll removes.
     /// </summary>
     private void ApplyHarmonyPatches()
     {
@@ -1242,5 +1242,18 @@ public sealed class ElrotiaTabMapZoomPlugin : BaseUnityPlugin
         }
 
         Config.Reload();
+    }
+
+    private sealed class TabMapTransformSnapshot
+    {
+        public Transform Transform;
+        public Vector3 LocalPosition;
+        public Vector3 LocalScale;
+    }
+
+    private sealed class TabMapModuleRuntimeSnapshot
+    {
+        public Transform ModuleTransform;
+        public Transform SourceTransform;
     }
 }

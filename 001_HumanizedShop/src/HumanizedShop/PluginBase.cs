@@ -73,7 +73,7 @@ namespace HumanizedShop
         /// </summary>
         public static void SafePatch(Harmony h, Type t)
         {
-            try { h.PatchAll(t); }
+            try { h.CreateClassProcessor(t).Patch(); }
             catch (Exception ex)
             {
                 BepInEx.Logging.Logger
