@@ -49,10 +49,13 @@ public class Item : ScriptableObject { }
 public class ShopManager : MonoBehaviour
 {
     public static ShopManager instance;
+    // Read only by the price patch, through reflection.
+#pragma warning disable CS0414
     private float itemValueMultiplier = 4f;
     private float upgradeValueIncrease = 0.5f;
     private float healthPackValueIncrease = 0.05f;
     private float crystalValueIncrease = 0.2f;
+#pragma warning restore CS0414
 
     private void Awake()
     {

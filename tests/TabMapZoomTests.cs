@@ -231,7 +231,7 @@ public class TabMapZoomTests : IDisposable
     [InlineData("en", false)]
     [InlineData("", false)]
     [InlineData(null, false)]
-    public void LanguageDetector_IsChineseCode(string code, bool chinese)
+    public void LanguageDetector_IsChineseCode(string? code, bool chinese)
     {
         Assert.Equal(chinese, LanguageDetector.IsChineseCode(code));
     }
