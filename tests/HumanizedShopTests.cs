@@ -96,6 +96,20 @@ public class HumanizedShopTests
         Assert.InRange(PluginBase._rebate, 0f, 0.9f);
         Assert.NotEqual(0f, PluginBase._rebate);
 
+        // Each band is reached by its own roll; the second roll of 0 gives the band's top.
+        var field = AccessTools.Field(typeof(HumanizedShop.Patches.ShopManager_ShopInitialize_PosPatch), "random");
+        var random = field.GetValue(null);
+        try
+        {
+            foreach (var (roll, rebate) in new[] { (0.05, 0.9f), (0.2, 0.8f), (0.28, 0.7f) })
+            {
+                field.SetValue(null, new Rolls(roll, 0));
+                ShopManager.instance.ShopInitialize();
+                Assert.Equal(rebate, PluginBase._rebate);
+            }
+        }
+        finally { field.SetValue(null, random); }
+
         foreach (var (multiplayer, level) in new[] { (true, "Shop"), (false, "Level") })
         {
             PluginBase._rebate = -1f;
@@ -105,6 +119,12 @@ public class HumanizedShopTests
             ShopManager.instance.ShopInitialize();
             Assert.Equal(-1f, PluginBase._rebate);
         }
+    }
+
+    private class Rolls(params double[] values) : System.Random
+    {
+        private int next;
+        public override double NextDouble() => values[next++];
     }
 
     [Fact]

@@ -277,16 +277,16 @@ public sealed class ElrotiaTabMapZoomPlugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        if (ReferenceEquals(Instance, this))
-        {
-            Instance = null;
-        }
         // Unpatching keeps the postfix from calling a destroyed instance. The map is then returned
-        // to its recorded original state.
+        // to its recorded original state, before Instance is cleared, as the module restore reads it.
         harmony?.UnpatchAll(harmony.Id);
         if (tabMapZoomTarget != null)
         {
             RestoreTabMapZoomTarget();
+        }
+        if (ReferenceEquals(Instance, this))
+        {
+            Instance = null;
         }
     }
 

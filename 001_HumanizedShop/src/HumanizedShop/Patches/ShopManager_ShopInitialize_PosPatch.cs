@@ -36,20 +36,20 @@ namespace HumanizedShop.Patches {
 
         /// <summary>
         /// Returns the fraction removed from prices. The roll d picks a band and a second roll
-        /// picks a point inside it. For example, d = 0.2 gives 0.8 to 0.9, d = 0.4 gives 0.2 to
-        /// 0.6, and d = 0.7 gives 0 to 0.2.
+        /// picks a point inside it. For example, d = 0.05 gives 0.8 to 0.9, d = 0.2 gives 0.7 to
+        /// 0.8, d = 0.4 gives 0.2 to 0.6, and d = 0.7 gives 0 to 0.2.
         /// </summary>
         public static float CalculateDiscount() {
             float discount;
             float d = (float)random.NextDouble();
             //原价90%
-            if (d < 0.3f)
+            if (d < 0.1f)
                 discount = 0.9f - (float)random.NextDouble() * 0.1f;
             //原价80%
-            else if (d < 0.1f)
+            else if (d < 0.25f)
                 discount = 0.8f - (float)random.NextDouble() * 0.1f;
             //原价70%
-            else if (d < 0.25f)
+            else if (d < 0.3f)
                 discount = 0.7f - (float)random.NextDouble() * 0.1f;
             //原价60%
             else if (d < 0.55f)
