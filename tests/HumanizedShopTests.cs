@@ -97,7 +97,7 @@ public class HumanizedShopTests
         Assert.NotEqual(0f, PluginBase._rebate);
 
         // Each band is reached by its own roll; the second roll of 0 gives the band's top.
-        var field = AccessTools.Field(typeof(HumanizedShop.Patches.ShopManager_ShopInitialize_PosPatch), "random");
+        var field = AccessTools.Field(typeof(HumanizedShop.Patches.ShopManager_ShopInitialize_Patch), "random");
         var random = field.GetValue(null);
         try
         {

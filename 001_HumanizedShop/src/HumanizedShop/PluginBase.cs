@@ -49,8 +49,8 @@ namespace HumanizedShop
             _probability.Value = Mathf.Clamp(_probability.Value, 0, 100);
 
             SafePatch(_harmony, typeof(PluginBase));
-            SafePatch(_harmony, typeof(Patches.ShopManager_ShopInitialize_PosPatch));
-            SafePatch(_harmony, typeof(Patches.ItemAttributes_GetValuee_Patch));
+            SafePatch(_harmony, typeof(Patches.ShopManager_ShopInitialize_Patch));
+            SafePatch(_harmony, typeof(Patches.ItemAttributes_GetValue_Patch));
 
 
             string log = _freeEnable.Value ? "已启用商店上架免费商品" : "已禁用商店上架免费商品";

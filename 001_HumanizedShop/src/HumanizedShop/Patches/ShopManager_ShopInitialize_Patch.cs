@@ -11,7 +11,7 @@ using Random = System.Random;
 
 namespace HumanizedShop.Patches {
     [HarmonyPatch(typeof(ShopManager))]
-    public class ShopManager_ShopInitialize_PosPatch {
+    public class ShopManager_ShopInitialize_Patch {
         static Random random = new Random();
 
         [HarmonyTargetMethods]

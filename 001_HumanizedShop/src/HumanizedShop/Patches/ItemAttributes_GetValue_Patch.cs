@@ -14,7 +14,7 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace HumanizedShop.Patches {
     [HarmonyPatch(typeof(ItemAttributes), "GetValue")]
-    public class ItemAttributes_GetValuee_Patch {
+    public class ItemAttributes_GetValue_Patch {
         static System.Random random = new System.Random();
         /// <summary>
         /// Accessors for private float fields of ShopManager. They are bound once in the static
@@ -26,7 +26,7 @@ namespace HumanizedShop.Patches {
         private static readonly AccessTools.FieldRef<ShopManager, float> _getCrystalValueIncrease;
 
 
-        static ItemAttributes_GetValuee_Patch() {
+        static ItemAttributes_GetValue_Patch() {
             FieldInfo itemValueMultiplierField = typeof(ShopManager).GetField("itemValueMultiplier", BindingFlags.NonPublic | BindingFlags.Instance);
             _getItemValueMultiplier = AccessTools.FieldRefAccess<ShopManager, float>(itemValueMultiplierField);
 
