@@ -10,7 +10,6 @@ using System;
 using System.Reflection;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using System.Runtime.InteropServices.ComTypes;
 
 namespace HumanizedShop.Patches {
     [HarmonyPatch(typeof(ItemAttributes), "GetValue")]
@@ -54,36 +53,33 @@ namespace HumanizedShop.Patches {
             // Example: a range of 3000 to 5000, a multiplier of 1.2 and a roll of 4000 give 4800,
             // which becomes ceil(4.8) = 5. Products under 1000 are raised to 1000 first, so the
             // smallest base price is 1.
-            float num = Random.Range(___itemValueMin, ___itemValueMax) * _getItemValueMultiplier(ShopManager.instance);
-            if (num < 1000f) {
-                num = 1000f;
+            float price = Random.Range(___itemValueMin, ___itemValueMax) * _getItemValueMultiplier(ShopManager.instance);
+            if (price < 1000f) {
+                price = 1000f;
             }
 
-            if (num >= 1000f) {
-                num = Mathf.Ceil(num / 1000f);
+            if (price >= 1000f) {
+                price = Mathf.Ceil(price / 1000f);
             }
             if (___itemType == SemiFunc.itemType.item_upgrade) {
                 // Grows with this upgrade's purchase count. For example, a base of 5, an increase
                 // of 0.5 and 2 bought give 5 + 5 × 0.5 × 2 = 10.
-                num += num * _getUpgradeValueIncrease(ShopManager.instance) * StatsManager.instance.GetItemsUpgradesPurchased(___itemAssetName);
+                price += price * _getUpgradeValueIncrease(ShopManager.instance) * StatsManager.instance.GetItemsUpgradesPurchased(___itemAssetName);
             } else if (___itemType == SemiFunc.itemType.healthPack) {
-                num += num * _getHealthPackValueIncrease(ShopManager.instance) * (float)RunManager.instance.levelsCompleted;
+                price += price * _getHealthPackValueIncrease(ShopManager.instance) * RunManager.instance.levelsCompleted;
             } else if (___itemType == SemiFunc.itemType.power_crystal) {
-                num += num * _getCrystalValueIncrease(ShopManager.instance) * (float)RunManager.instance.levelsCompleted;
+                price += price * _getCrystalValueIncrease(ShopManager.instance) * RunManager.instance.levelsCompleted;
             }
-            int num2;
 
             // Next(0, 101) yields 0 to 100 inclusive, so a setting of 5 makes an item free on 6 of
             // 101 rolls, about 5.9%.
             if (PluginBase.GetEnable() && PluginBase.GetProbability() > 0 && random.Next(0, 101) <= PluginBase.GetProbability())
-                num2 = 0;
+                ___value = 0;
             else {
                 // The floor of 1 keeps a discounted item from costing 0. The cast then truncates,
                 // so 10 × (1 − 0.85) = 1.5 becomes 1.
-                float v = Mathf.Clamp(num * (1 - PluginBase._rebate), 1, num * (1 - PluginBase._rebate));
-                num2 = (int)v;
+                ___value = (int)Mathf.Clamp(price * (1 - PluginBase._rebate), 1, price * (1 - PluginBase._rebate));
             }
-            ___value = num2;
             if (GameManager.Multiplayer()) {
                 ___photonView.RPC("GetValueRPC", RpcTarget.Others, new object[1] { ___value });
             }
