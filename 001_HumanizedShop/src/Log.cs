@@ -3,7 +3,6 @@
  * without keeping its own source.
  */
 using BepInEx.Logging;
-using System.Runtime.CompilerServices;
 
 public static class Log
 {
@@ -15,7 +14,7 @@ public static class Log
     /// </summary>
     static Log()
     {
-        _logSource = BepInEx.Logging.Logger.CreateLogSource("Humanized Shop");
+        _logSource = BepInEx.Logging.Logger.CreateLogSource(HumanizedShop.PluginBase.PluginName);
     }
 
     public static void LogInfo(object data)    => _logSource.LogInfo(data);

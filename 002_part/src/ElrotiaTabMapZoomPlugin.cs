@@ -270,9 +270,9 @@ public sealed class ElrotiaTabMapZoomPlugin : BaseUnityPlugin
     /// </summary>
     private void DetachFromManager()
     {
-        base.gameObject.transform.parent = null;
-        base.gameObject.hideFlags = HideFlags.HideAndDontSave;
-        DontDestroyOnLoad(base.gameObject);
+        gameObject.transform.parent = null;
+        gameObject.hideFlags = HideFlags.HideAndDontSave;
+        DontDestroyOnLoad(gameObject);
     }
 
     private void OnDestroy()
